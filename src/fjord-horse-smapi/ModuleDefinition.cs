@@ -1,0 +1,2 @@
+namespace FjordHorse;
+internal sealed record ModuleDefinition(string Key, string Assembly, string LegacyId);
