@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Reflection;
 using StardewModdingAPI;
 using DalroVel.Modules;
+using DalroVel.Shared;
 
 namespace FjordHorse;
 internal class ModuleHelperProxy : DispatchProxy {
@@ -70,6 +72,21 @@ internal class ModuleHelperProxy : DispatchProxy {
 
     private object? WriteConfig(MethodInfo method, object? value) {
         return null;
+    }
+}
+
+internal class ModuleTranslationHelper : ITranslationHelper {
+    private readonly IModHelper Inner;
+    private readonly string Root;
+    public ModuleTranslationHelper(IModHelper inner, string key, string legacyId) {
+        Inner = inner; ModID = legacyId; Root = Path.Combine(inner.DirectoryPath, "modules", key, "i18n");
+    }
+    public string ModID { get; }
+    public string Locale => Inner.Translation.Locale;
+    public Translation Get(string key) {
+        foreach (var file in new[] { Locale, "default" }.Select(name => Path.Combine(Root, name + ".json")).Where(PackageFiles.FileExists))
+            if (JsonSerializer.Deserialize<Dictionary<string, string>>(PackageFiles.ReadAllText(file))!.TryGetValue(key, out var text)) return new Translation(key, text);
+        return new Translation(key, null);
     }
 }
 

@@ -6,7 +6,6 @@ using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.Characters;
-using StardewValley.Locations;
 using StardewValley.Network;
 using StardewValley.TerrainFeatures;
 
