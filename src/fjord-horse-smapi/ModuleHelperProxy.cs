@@ -20,6 +20,7 @@ internal class ModuleHelperProxy : DispatchProxy {
     private IModRegistry Registry = default!;
 
     public static IModHelper Create(IModHelper inner, string key, string legacyId, IManifest parentManifest, Func<string, Mod?> resolveModule) {
+        MigrateLegacyConfig(inner, key, legacyId);
         var proxy = Create<IModHelper, ModuleHelperProxy>();
         var helper = (ModuleHelperProxy)(object)proxy;
         helper.Inner = inner; helper.Key = key; helper.Root = Path.Combine(inner.DirectoryPath, "modules", key);
@@ -71,6 +72,8 @@ internal class ModuleHelperProxy : DispatchProxy {
     }
 
     private object? WriteConfig(MethodInfo method, object? value) {
+        typeof(IDataHelper).GetMethod(nameof(IDataHelper.WriteJsonFile))!.MakeGenericMethod(method.GetGenericArguments()[0])
+            .Invoke(Inner.Data, new[] { "modules/" + Key + "/config.json", value });
         return null;
     }
 }
