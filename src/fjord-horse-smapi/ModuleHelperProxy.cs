@@ -42,8 +42,11 @@ internal class ModuleHelperProxy : DispatchProxy {
                 var manifestPath = Path.Combine(directory, "manifest.json");
                 var configPath = Path.Combine(directory, "config.json");
                 if (!File.Exists(manifestPath) || !File.Exists(configPath)) continue;
-                using var manifest = JsonDocument.Parse(File.ReadAllText(manifestPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-                var uniqueID = manifest.RootElement.EnumerateObject().FirstOrDefault(p => p.Name.Equals("UniqueID", StringComparison.OrdinalIgnoreCase)).Value.GetString();
+                string? uniqueID;
+                try {
+                    using var manifest = JsonDocument.Parse(File.ReadAllText(manifestPath), new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
+                    uniqueID = manifest.RootElement.EnumerateObject().FirstOrDefault(p => p.Name.Equals("UniqueID", StringComparison.OrdinalIgnoreCase)).Value.GetString();
+                } catch (Exception ex) when (ex is JsonException or InvalidOperationException) { continue; }
                 if (!string.Equals(uniqueID, legacyId, StringComparison.OrdinalIgnoreCase)) continue;
                 Directory.CreateDirectory(root); File.Copy(configPath, Path.Combine(root, "config.json"), overwrite: true); break;
             }

@@ -49,6 +49,9 @@ public class ModuleTests
             Directory.CreateDirectory(Path.Combine(mods, "HorseFluteAnywhere"));
             File.WriteAllText(Path.Combine(mods, "HorseFluteAnywhere/manifest.json"), """{ "UniqueID": "Pathoschild.HorseFluteAnywhere" }""");
             File.WriteAllText(Path.Combine(mods, "HorseFluteAnywhere/config.json"), """{ "RequireHorseFlute": false }""");
+            Directory.CreateDirectory(Path.Combine(mods, "NoUniqueID"));
+            File.WriteAllText(Path.Combine(mods, "NoUniqueID/manifest.json"), """{ "Name": "x" }""");
+            File.WriteAllText(Path.Combine(mods, "NoUniqueID/config.json"), "{}");
         });
         var helper = TestMods.Module(registry, "HorseFluteAnywhere").Helper;
         var config = helper.ReadConfig<FluteConfig>();
