@@ -136,7 +136,7 @@ internal class ModuleRegistryProxy : DispatchProxy {
         var result = targetMethod.Invoke(Inner, args);
         if (result is not null && targetMethod.Name == "GetApi" && targetMethod.IsGenericMethod
             && args is { Length: > 0 } && args[0] is string apiId
-            && apiId.Equals("spacechase0.GenericModConfigMenu", StringComparison.OrdinalIgnoreCase))
+            && apiId.Equals(HostedModuleGmcmProxy.GenericModConfigMenuId, StringComparison.OrdinalIgnoreCase))
             return HostedModuleGmcmProxy.Wrap(result, targetMethod.GetGenericArguments()[0], ParentManifest, ModuleKey);
         return result;
     }
