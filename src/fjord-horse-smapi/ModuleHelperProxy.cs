@@ -154,7 +154,7 @@ internal class ModuleContentProxy : DispatchProxy {
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) {
         if (targetMethod is null) throw new MissingMethodException();
         if (targetMethod.Name == "get_ModID") return Id;
-        if (args is { Length: > 0 } && args[0] is string localized) args[0] = Prefix + "/" + localized.TrimStart('/', '\\');
+        if (args is { Length: > 0 } && args[0] is string path) args[0] = Prefix + "/" + path.TrimStart('/', '\\');
         return targetMethod.Invoke(Inner, args);
     }
 }
