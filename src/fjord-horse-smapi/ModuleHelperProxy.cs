@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,7 +21,7 @@ internal class ModuleHelperProxy : DispatchProxy {
     public static IModHelper Create(IModHelper inner, string key, string legacyId, IManifest parentManifest, Func<string, Mod?> resolveModule) {
         MigrateLegacyConfig(inner, key, legacyId);
         var proxy = Create<IModHelper, ModuleHelperProxy>();
-        var helper = (ModuleHelperProxy)(object)proxy;
+        var helper = (ModuleHelperProxy)proxy;
         helper.Inner = inner; helper.Key = key; helper.Root = Path.Combine(inner.DirectoryPath, "modules", key);
         helper.Content = ModuleContentProxy.Create(inner.ModContent, "modules/" + key, legacyId);
         helper.Data = ModuleDataProxy.Create(inner.Data, "modules/" + key);
@@ -100,7 +99,7 @@ internal class ModuleDataProxy : DispatchProxy {
     private IDataHelper Inner = default!;
     private string Prefix = default!;
     public static IDataHelper Create(IDataHelper inner, string prefix) {
-        IDataHelper proxy = Create<IDataHelper, ModuleDataProxy>(); var self = (ModuleDataProxy)(object)proxy;
+        IDataHelper proxy = Create<IDataHelper, ModuleDataProxy>(); var self = (ModuleDataProxy)proxy;
         self.Inner = inner; self.Prefix = prefix.TrimEnd('/'); return proxy;
     }
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) {
@@ -118,7 +117,7 @@ internal class ModuleRegistryProxy : DispatchProxy {
     private IManifest ParentManifest = default!;
     private string ModuleKey = default!;
     public static IModRegistry Create(IModRegistry inner, string id, IManifest parentManifest, string moduleKey, Func<string, Mod?> resolve) {
-        IModRegistry proxy = Create<IModRegistry, ModuleRegistryProxy>(); var self = (ModuleRegistryProxy)(object)proxy;
+        IModRegistry proxy = Create<IModRegistry, ModuleRegistryProxy>(); var self = (ModuleRegistryProxy)proxy;
         self.Inner = inner; self.Id = id; self.ParentManifest = parentManifest; self.ModuleKey = moduleKey; self.Resolve = resolve; return proxy;
     }
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) {
@@ -148,7 +147,7 @@ internal class ModuleContentProxy : DispatchProxy {
     private string Id = default!;
     public static IModContentHelper Create(IModContentHelper inner, string prefix, string id) {
         IModContentHelper proxy = Create<IModContentHelper, ModuleContentProxy>();
-        var self = (ModuleContentProxy)(object)proxy;
+        var self = (ModuleContentProxy)proxy;
         self.Inner = inner; self.Prefix = prefix.TrimEnd('/'); self.Id = id; return proxy;
     }
     protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) {
