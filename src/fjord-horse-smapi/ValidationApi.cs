@@ -1,5 +1,5 @@
 using System;
-using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using StardewModdingAPI;
@@ -15,10 +15,10 @@ public sealed class ValidationApi {
     private const string FixtureKey = "garnovex.FjordHorse/ValidationFixture";
     private readonly IModHelper Helper;
     private readonly ModuleDefinition[] Definitions;
-    private readonly System.Collections.Generic.IDictionary<string, Mod> Loaded;
-    private readonly System.Collections.Generic.IDictionary<string, string> Failures;
-    private StardewValley.Characters.Horse? horse;
-    private StardewValley.Farm? summonTarget;
+    private readonly IDictionary<string, Mod> Loaded;
+    private readonly IDictionary<string, string> Failures;
+    private Horse? horse;
+    private Farm? summonTarget;
     private bool summonInvoked;
     private bool pairConfigured;
     private bool routedToMain;
@@ -26,18 +26,18 @@ public sealed class ValidationApi {
     private int sharedHorseCount;
     private int waitTicks;
 
-    internal ValidationApi(IModHelper helper, ModuleDefinition[] definitions, System.Collections.Generic.IDictionary<string, Mod> loaded, System.Collections.Generic.IDictionary<string, string> failures) {
+    internal ValidationApi(IModHelper helper, ModuleDefinition[] definitions, IDictionary<string, Mod> loaded, IDictionary<string, string> failures) {
         Helper = helper;
         Definitions = definitions;
         Loaded = loaded;
         Failures = failures;
     }
 
-    public System.Collections.Generic.IReadOnlyList<string> GetTestSuiteIds() => new[] { "qol.horse" };
-    public System.Collections.Generic.IReadOnlyList<string> GetTestDependencies(string suiteId) => new[] { "world" };
-    public System.Collections.Generic.IDictionary<string, string> Preflight(string suiteId) => Ready();
+    public IReadOnlyList<string> GetTestSuiteIds() => new[] { "qol.horse" };
+    public IReadOnlyList<string> GetTestDependencies(string suiteId) => new[] { "world" };
+    public IDictionary<string, string> Preflight(string suiteId) => Ready();
 
-    public System.Collections.Generic.IDictionary<string, string> Setup(string suiteId) {
+    public IDictionary<string, string> Setup(string suiteId) {
         if (!Context.IsWorldReady || !Context.IsMainPlayer)
             return Result("FAILED", "Horse gameplay validation requires the host to load a disposable save.");
         GivePlayer("(O)911");
@@ -50,7 +50,7 @@ public sealed class ValidationApi {
         var main = stables[0];
         var second = stables[1];
         var mainFarm = Game1.getFarm();
-        var secondFarm = second.GetParentLocation() as StardewValley.Farm
+        var secondFarm = second.GetParentLocation() as Farm
             ?? throw new InvalidOperationException("The validation stable has no Homestead Farm parent.");
         pairConfigured = quantumFarm.ConfigurePairedStablesForValidation(
             second, main, Game1.player.UniqueMultiplayerID);
@@ -86,7 +86,7 @@ public sealed class ValidationApi {
         return Result("RUNNING", "Placed paired stable anchors, verified their one shared horse routed home on both farms, and invoked Horse Flute Anywhere automatically.");
     }
 
-    public System.Collections.Generic.IDictionary<string, string> Update(string suiteId) {
+    public IDictionary<string, string> Update(string suiteId) {
         waitTicks++;
         var horseLocation = horse?.currentLocation;
         if (horseLocation is not null && summonTarget is not null && !ReferenceEquals(horseLocation, summonTarget))
@@ -95,7 +95,7 @@ public sealed class ValidationApi {
         return Result(has || waitTicks >= 300 ? "COMPLETE" : "RUNNING", has ? "The summoned horse arrived on the Homestead." : $"Waiting for the summoned horse ({waitTicks}/300 ticks).");
     }
 
-    public System.Collections.Generic.IDictionary<string, string> Verify(string suiteId) {
+    public IDictionary<string, string> Verify(string suiteId) {
         var result = Status();
         sharedHorseCount = horse is null ? 0 : Game1.locations.SelectMany(location => location.characters).OfType<Horse>()
             .Count(candidate => candidate.HorseId == horse.HorseId);
@@ -103,7 +103,7 @@ public sealed class ValidationApi {
         bool hasScepter = Game1.player.Items.Any(item => item?.QualifiedItemId == "(T)ReturnScepter");
         bool arrived = horse is not null && summonTarget is not null && ReferenceEquals(horse.currentLocation, summonTarget);
         bool friendship = HorseValidationFriendship.IsMaximum(horse?.TryFindStable(), HorseModuleId);
-        var stableAnchors = new System.Collections.Generic.List<(Stable Stable, GameLocation? Parent)>();
+        var stableAnchors = new List<(Stable Stable, GameLocation? Parent)>();
         Utility.ForEachBuilding(building => {
             if (building is Stable stable && stable.buildingType.Value != "Pathoschild.TractorMod_Stable")
                 stableAnchors.Add((stable, stable.GetParentLocation()));
@@ -151,7 +151,7 @@ public sealed class ValidationApi {
         if (added is not null) throw new InvalidOperationException($"The player inventory has no room for validation item {id}.");
     }
 
-    private static Point FindHorseArrivalTile(StardewValley.Farm farm) {
+    private static Point FindHorseArrivalTile(Farm farm) {
         for (int y = 1; y < farm.Map.Layers[0].LayerHeight - 1; y++) {
             for (int x = 1; x < farm.Map.Layers[0].LayerWidth - 2; x++) {
                 var first = new Vector2(x, y);
@@ -166,11 +166,11 @@ public sealed class ValidationApi {
         }
         throw new InvalidOperationException("No clear two-tile Homestead location was available for Horse Flute validation.");
     }
-    private static System.Collections.Generic.Dictionary<string, string> Result(string state, string message) => new() { ["State"] = state, ["Message"] = message };
-    private System.Collections.Generic.Dictionary<string, string> Status() {
+    private static Dictionary<string, string> Result(string state, string message) => new() { ["State"] = state, ["Message"] = message };
+    private Dictionary<string, string> Status() {
         var expected = Definitions.Select(p => p.Key);
         bool loaded = Failures.Count == 0 && Definitions.All(p => Loaded.ContainsKey(p.Key));
         return new() { ["State"] = loaded ? "PASSED" : "FAILED", ["Expected"] = string.Join(",", expected), ["Loaded"] = string.Join(",", Loaded.Keys), ["Failures"] = string.Join("; ", Failures.Select(p => p.Key + ": " + p.Value)) };
     }
-    private System.Collections.Generic.Dictionary<string, string> Ready() { var result = Status(); if (result["State"] == "PASSED") result["State"] = "READY"; return result; }
+    private Dictionary<string, string> Ready() { var result = Status(); if (result["State"] == "PASSED") result["State"] = "READY"; return result; }
 }
