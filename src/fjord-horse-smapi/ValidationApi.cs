@@ -64,12 +64,10 @@ public sealed class ValidationApi {
         HorseValidationFriendship.Seed(new[] { second, main }, HorseModuleId);
         sharedHorseCount = Game1.locations.SelectMany(location => location.characters).OfType<Horse>()
             .Count(candidate => candidate.HorseId == horse.HorseId);
-        var routedMain = quantumFarm.RoutePairedStableHorseForValidation(
-            Game1.player.UniqueMultiplayerID, mainFarm.NameOrUniqueName);
-        routedToMain = routedMain && ReferenceEquals(horse.currentLocation, mainFarm);
-        var routedHomestead = quantumFarm.RoutePairedStableHorseForValidation(
-            Game1.player.UniqueMultiplayerID, secondFarm.NameOrUniqueName);
-        routedToHomestead = routedHomestead && ReferenceEquals(horse.currentLocation, secondFarm);
+        routedToMain = quantumFarm.RoutePairedStableHorseForValidation(
+            Game1.player.UniqueMultiplayerID, mainFarm.NameOrUniqueName) && ReferenceEquals(horse.currentLocation, mainFarm);
+        routedToHomestead = quantumFarm.RoutePairedStableHorseForValidation(
+            Game1.player.UniqueMultiplayerID, secondFarm.NameOrUniqueName) && ReferenceEquals(horse.currentLocation, secondFarm);
         summonTarget = secondFarm;
         if (!ReferenceEquals(Game1.currentLocation, secondFarm))
             throw new InvalidOperationException("Horse validation must run while the player is on their Homestead.");
