@@ -89,8 +89,8 @@ public sealed class ValidationApi {
         var horseLocation = horse?.currentLocation;
         if (horseLocation is not null && summonTarget is not null && !ReferenceEquals(horseLocation, summonTarget))
             horse!.mutex.Update(horseLocation);
-        bool has = horse is not null && summonTarget is not null && ReferenceEquals(horse.currentLocation, summonTarget);
-        return Result(has || waitTicks >= 300 ? "COMPLETE" : "RUNNING", has ? "The summoned horse arrived on the Homestead." : $"Waiting for the summoned horse ({waitTicks}/300 ticks).");
+        bool arrived = horse is not null && summonTarget is not null && ReferenceEquals(horse.currentLocation, summonTarget);
+        return Result(arrived || waitTicks >= 300 ? "COMPLETE" : "RUNNING", arrived ? "The summoned horse arrived on the Homestead." : $"Waiting for the summoned horse ({waitTicks}/300 ticks).");
     }
 
     public IDictionary<string, string> Verify(string suiteId) {
